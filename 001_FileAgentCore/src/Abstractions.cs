@@ -35,8 +35,8 @@ public interface IRecycleBinService
     /// scanRoot travels with the paths because the terms exclude the current scan target from
     /// recycling.
     /// </summary>
-    Task<RecycleResult> MoveToRecycleBinAsync(IReadOnlyList<string> paths, string scanRoot, CancellationToken cancellationToken);
-    Task<RestoreResult> RestoreFromRecycleBinAsync(RecycleUndoToken undoToken, CancellationToken cancellationToken);
+    Task<RecycleResult> MoveToRecycleBinAsync(IReadOnlyList<string> paths, string scanRoot, CancellationToken cancellationToken = default);
+    Task<RestoreResult> RestoreFromRecycleBinAsync(RecycleUndoToken undoToken, CancellationToken cancellationToken = default);
 }
 
 public interface ISettingsStore

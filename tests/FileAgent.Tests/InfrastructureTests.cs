@@ -111,10 +111,10 @@ public sealed class InfrastructureTests
         Assert.Equal([0xEF, 0xBB, 0xBF], bytes.Take(3));
         Assert.Equal("Pfad;Name;Ebene;Belegt (Bytes);Belegt;Anteil;Dateien;Ordner;Geändert;Geschätzt", hierarchy[0]);
         Assert.Equal([folder.Root, folder.Path("sub"), folder.Path("sub", "deep"), folder.Path("emptyfolder")], hierarchy.Skip(1).Select(line => line.Split(';')[0]));
-        Assert.StartsWith(folder.Path("sub") + ";sub;1;357;357 B;97,3 %;3;1;", hierarchy[2]);
-        Assert.Equal(".jpg;Bilder;2;350;350 B;95,4 %;175;nein", fileTypes[1]);
+        Assert.StartsWith(folder.Path("sub") + ";sub;1;40960;40,0 KB;90,9 %;3;1;", hierarchy[2]);
+        Assert.Equal(".jpg;Bilder;2;28672;28,0 KB;63,6 %;14336;nein", fileTypes[1]);
         Assert.Equal(5, fileTypes.Length);
-        Assert.StartsWith("b.jpg;" + folder.Path("sub", "b.jpg") + ";.jpg;300;300 B;", largestFiles[1]);
+        Assert.StartsWith("b.jpg;" + folder.Path("sub", "b.jpg") + ";.jpg;20480;20,0 KB;", largestFiles[1]);
         Assert.Equal(6, largestFiles.Length);
     }
 

@@ -20,14 +20,14 @@ public sealed class ScanResultUpdaterTests
         // Trailing separators and letter case do not matter; the "sub" folder goes with "deep".
         var updated = ScanResultDeletionUpdater.RemovePaths(current, [folder.Path("sub") + Path.DirectorySeparatorChar, folder.Path("empty.bin")]);
 
-        Assert.Equal(10, updated.Root.AllocatedSize);
+        Assert.Equal(4096, updated.Root.AllocatedSize);
         Assert.Equal(1, updated.Root.FileCount);
         Assert.Equal(1, updated.Root.DirectoryCount);
         Assert.Equal(["a.txt"], updated.LargestFiles.Select(file => file.Name));
         Assert.Equal([".txt"], updated.FileTypes.Select(type => type.Extension));
         Assert.Equal([folder.Path("a.txt")], updated.Issues.Select(issue => issue.Path));
         Assert.Equal(9, updated.TotalIssueCount);
-        Assert.Equal(367, current.Root.AllocatedSize);
+        Assert.Equal(45_056, current.Root.AllocatedSize);
         Assert.Same(current, ScanResultDeletionUpdater.RemovePaths(current, []));
         Assert.Throws<ArgumentException>(() => ScanResultDeletionUpdater.RemovePaths(current, [folder.Root + Path.DirectorySeparatorChar]));
     }
@@ -38,24 +38,24 @@ public sealed class ScanResultUpdaterTests
         using var folder = TestFolder.CreateSampleTree();
         var current = await TestFolder.ScanAsync(folder.Root);
         current = current with { Issues = [new ScanIssue(folder.Path("sub", "old"), "alt", ScanIssueKind.IoError)], TotalIssueCount = 4, IsCancelled = true };
-        folder.File("sub/deep/new.mp4", 1000);
+        folder.File("sub/deep/new.mp4", 30_000);
         File.Delete(folder.Path("sub", "b.jpg"));
         var refreshed = await TestFolder.ScanAsync(folder.Path("sub"));
         refreshed = refreshed with { Issues = [new ScanIssue(folder.Path("sub", "new"), "neu", ScanIssueKind.IoError)], TotalIssueCount = 2 };
 
         var merged = ScanResultSubtreeUpdater.ReplaceSubtree(current, refreshed);
 
-        Assert.Equal(10 + 50 + 7 + 1000, merged.Root.AllocatedSize);
+        Assert.Equal(4096 + 8192 + 12_288 + 32_768, merged.Root.AllocatedSize);
         Assert.Equal(5, merged.Root.FileCount);
         Assert.Equal(3, merged.Root.DirectoryCount);
-        Assert.Equal(["new.mp4", "c.jpg", "a.txt", "noext", "empty.bin"], merged.LargestFiles.Select(file => file.Name));
+        Assert.Equal(["new.mp4", "noext", "c.jpg", "a.txt", "empty.bin"], merged.LargestFiles.Select(file => file.Name));
         Assert.Equal(".mp4", merged.FileTypes[0].Extension);
         Assert.Equal([folder.Path("sub", "new")], merged.Issues.Select(issue => issue.Path));
         Assert.Equal(3 + 2, merged.TotalIssueCount);
         Assert.False(merged.IsCancelled);
         Assert.Equal(current.StartedAt, merged.StartedAt);
         Assert.Equal(refreshed.CompletedAt, merged.CompletedAt);
-        Assert.Equal(367, current.Root.AllocatedSize);
+        Assert.Equal(45_056, current.Root.AllocatedSize);
 
         using var other = TestFolder.CreateSampleTree();
         var foreign = await TestFolder.ScanAsync(other.Path("sub"));

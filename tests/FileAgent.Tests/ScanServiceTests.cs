@@ -15,20 +15,20 @@ public sealed class ScanServiceTests
 
         Assert.False(result.IsCancelled);
         Assert.Empty(result.Issues);
-        Assert.Equal(367, result.Root.AllocatedSize);
+        Assert.Equal(45_056, result.Root.AllocatedSize);
         Assert.Equal(5, result.Root.FileCount);
         Assert.Equal(3, result.Root.DirectoryCount);
         var sub = Assert.Single(result.Root.Children, child => child.Name == "sub");
-        Assert.Equal(357, sub.AllocatedSize);
+        Assert.Equal(40_960, sub.AllocatedSize);
         Assert.Equal(1, sub.DirectoryCount);
         var empty = Assert.Single(result.Root.Children, child => child.Name == "emptyfolder");
         Assert.Equal(0, empty.AllocatedSize);
         Assert.Empty(empty.Files);
 
         Assert.Equal(
-            [(".jpg", FileTypeClassifier.Images, 2L, 350L), (".txt", FileTypeClassifier.Documents, 1L, 10L), (FileTypeClassifier.NoExtension, FileTypeClassifier.Other, 1L, 7L), (".bin", FileTypeClassifier.Other, 1L, 0L)],
+            [(".jpg", FileTypeClassifier.Images, 2L, 28_672L), (FileTypeClassifier.NoExtension, FileTypeClassifier.Other, 1L, 12_288L), (".txt", FileTypeClassifier.Documents, 1L, 4096L), (".bin", FileTypeClassifier.Other, 1L, 0L)],
             result.FileTypes.Select(type => (type.Extension, type.Category, type.FileCount, type.AllocatedSize)));
-        Assert.Equal(["b.jpg", "c.jpg", "a.txt", "noext", "empty.bin"], result.LargestFiles.Select(file => file.Name));
+        Assert.Equal(["b.jpg", "noext", "c.jpg", "a.txt", "empty.bin"], result.LargestFiles.Select(file => file.Name));
         Assert.Equal(folder.Path("sub", "b.jpg"), result.LargestFiles[0].Path);
     }
 

@@ -1,5 +1,6 @@
 using System.IO;
 using FileAgent.Core;
+using FileAgent.Infrastructure.Windows;
 
 namespace FileAgent.Tests;
 
@@ -29,23 +30,24 @@ internal sealed class TestFolder : IDisposable
     public string Folder(string relativePath) => Directory.CreateDirectory(Path(relativePath.Split('/'))).FullName;
 
     /// <summary>
-    /// root: a.txt (10), empty.bin (0), sub/b.jpg (300), sub/deep/c.jpg (50), sub/deep/noext (7),
-    /// emptyfolder/.
+    /// root: a.txt (10), empty.bin (0), sub/b.jpg (20,000), sub/deep/c.jpg (5,000),
+    /// sub/deep/noext (9,000), emptyfolder/. On 4 KiB clusters they take 4,096, 0, 20,480, 8,192
+    /// and 12,288 bytes.
     /// </summary>
     public static TestFolder CreateSampleTree()
     {
         var folder = new TestFolder();
         folder.File("a.txt", 10);
         folder.File("empty.bin", 0);
-        folder.File("sub/b.jpg", 300);
-        folder.File("sub/deep/c.jpg", 50);
-        folder.File("sub/deep/noext", 7);
+        folder.File("sub/b.jpg", 20_000);
+        folder.File("sub/deep/c.jpg", 5_000);
+        folder.File("sub/deep/noext", 9_000);
         folder.Folder("emptyfolder");
         return folder;
     }
 
     public static Task<ScanResult> ScanAsync(string path, ScanPauseController? pauseController = null, CancellationToken cancellationToken = default) =>
-        new ScanService(new FileLengthProvider()).ScanAsync(new ScanRequest(path, pauseController: pauseController), null, cancellationToken);
+        new ScanService(new WindowsAllocatedSizeProvider()).ScanAsync(new ScanRequest(path, pauseController: pauseController), null, cancellationToken);
 
     public void Dispose()
     {
@@ -56,13 +58,5 @@ internal sealed class TestFolder : IDisposable
         catch (IOException)
         {
         }
-    }
-
-    /// <summary>
-    /// Counts a file's length as its allocated size.
-    /// </summary>
-    private sealed class FileLengthProvider : IAllocatedSizeProvider
-    {
-        public AllocatedFileInfo GetFileInfo(string path) => new(new FileInfo(path).Length);
     }
 }

@@ -36,5 +36,7 @@ internal enum UiIcon
     ShieldCheck,
     ArrowUp,
     Monitor,
-    Filter
+    Filter,
+    Network,
+    RemovableDrive
 }

@@ -1,0 +1,6 @@
+namespace FileAgent.WinForms;
+
+/// <summary>
+/// A drive the overview lists, as the command palette offers it: display name and root path.
+/// </summary>
+internal sealed record DriveTarget(string Name, string RootPath);

@@ -90,7 +90,7 @@ internal sealed class AnalysisView : UserControl
         Panel toolbar = new() { Dock = DockStyle.Top, Height = 56, BackColor = Theme.Background };
         FieldPanel searchHost = new() { Size = new Size(300, 40), Location = new Point(0, 0), AccessibleName = "Suche" };
         IconTile searchIcon = new() { Icon = UiIcon.Search, FillColor = Color.Transparent, ForeColor = Theme.MutedText, Size = new Size(24, 24), Location = new Point(10, 8) };
-        TextBox searchBox = new() { PlaceholderText = "Ordner oder Datei suchen …" };
+        TextBox searchBox = new() { AccessibleDescription = "Ordner oder Datei suchen …" };
         searchBox.BorderStyle = BorderStyle.None;
         searchBox.Font = Theme.Font(10.5f, FontStyle.Regular);
         searchBox.ForeColor = Theme.Text;
@@ -1356,7 +1356,7 @@ internal sealed class AnalysisView : UserControl
     /// <summary>
     /// Converts 96-DPI layout pixels to the control's DPI. At 144 DPI, Scale(16) gives 24.
     /// </summary>
-    private int Scale(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
+    private int Scale(int value) => (int)Math.Round(value * Theme.DeviceDpi / 96.0);
 
     /// <summary>
     /// A folder row has Directory and Container both set to the folder. A file row has Directory

@@ -123,12 +123,12 @@ internal sealed class BreadcrumbBar : Control
                 _hitAreas.Add((index, bounds));
                 if (index == _hoveredIndex || (Focused && index == _focusedIndex))
                 {
-                    using System.Drawing.Drawing2D.GraphicsPath background = Theme.RoundedRectangle(bounds, 6F * DeviceDpi / 96F);
+                    using System.Drawing.Drawing2D.GraphicsPath background = Theme.RoundedRectangle(bounds, 6F * Theme.DeviceDpi / 96F);
                     using var fill = new SolidBrush(Theme.SoftBlue);
                     graphics.FillPath(fill, background);
                     if (Focused && index == _focusedIndex && ShowFocusCues)
                     {
-                        using var border = new Pen(Theme.Accent, Math.Max(1.5F, 2F * DeviceDpi / 96F));
+                        using var border = new Pen(Theme.Accent, Math.Max(1.5F, 2F * Theme.DeviceDpi / 96F));
                         graphics.DrawPath(border, background);
                     }
                 }
@@ -249,5 +249,5 @@ internal sealed class BreadcrumbBar : Control
     /// <summary>
     /// Converts 96-DPI logical pixels to device pixels; at 144 DPI, Scale(6) is 9.
     /// </summary>
-    private int Scale(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
+    private int Scale(int value) => (int)Math.Round(value * Theme.DeviceDpi / 96.0);
 }

@@ -1,5 +1,3 @@
-using FileAgent.WinForms.Drawing;
-
 namespace FileAgent.WinForms;
 
 internal sealed class CommandHeaderPanel : Panel
@@ -169,7 +167,7 @@ internal sealed class CommandHeaderPanel : Panel
         };
         TargetBox = new TextBox
         {
-            PlaceholderText = "Laufwerk, Ordner oder UNC-Pfad eingeben …",
+            AccessibleDescription = "Laufwerk, Ordner oder UNC-Pfad eingeben …",
             Font = Theme.Font(10.5f),
             BorderStyle = BorderStyle.None,
             BackColor = Theme.Surface,
@@ -513,6 +511,6 @@ internal sealed class CommandHeaderPanel : Panel
     {
         // 96 DPI is the 100% baseline: 40 becomes 50 at 120 DPI and 60 at 144 DPI. The result is
         // never below 1.
-        return Math.Max(1, (int)Math.Round(value * DeviceDpi / 96d));
+        return Math.Max(1, (int)Math.Round(value * Theme.DeviceDpi / 96d));
     }
 }

@@ -62,7 +62,7 @@ internal sealed class CommandPalette : Form
             Font = Theme.Font(10.5f),
             BackColor = Theme.Surface,
             ForeColor = Theme.Text,
-            PlaceholderText = "Seite, Laufwerk oder Befehl suchen …",
+            AccessibleDescription = "Seite, Laufwerk oder Befehl suchen …",
             AccessibleName = "Befehle durchsuchen",
         };
         var escHint = new KeyHintLabel { Text = "Esc" };
@@ -399,5 +399,5 @@ internal sealed class CommandPalette : Form
     /// <summary>
     /// Converts from the 96 DPI baseline; at 144 DPI, 16 becomes 24.
     /// </summary>
-    private int Scale(int value) => (int)Math.Round(value * DeviceDpi / 96d);
+    private int Scale(int value) => (int)Math.Round(value * Theme.DeviceDpi / 96d);
 }

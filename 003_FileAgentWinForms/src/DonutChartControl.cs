@@ -56,8 +56,8 @@ internal sealed class DonutChartControl : Control
         if (empty)
         {
             using var brush = new SolidBrush(Theme.MutedText);
-            using var font = Theme.Font(9.0f);
-            g.DrawString("Keine Dateitypen vorhanden", font, brush, ClientRectangle,
+            using var emptyFont = Theme.Font(9.0f);
+            g.DrawString("Keine Dateitypen vorhanden", emptyFont, brush, ClientRectangle,
                 new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
             return;
         }
@@ -216,5 +216,5 @@ internal sealed class DonutChartControl : Control
     /// <summary>
     /// Converts 96-DPI design units to device pixels. Example: 24 at 144 DPI becomes 36.
     /// </summary>
-    private int Scale(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
+    private int Scale(int value) => (int)Math.Round(value * Theme.DeviceDpi / 96.0);
 }

@@ -278,5 +278,5 @@ internal sealed class ExtensionDetailCard : CardPanel
     /// <summary>
     /// Converts 96-DPI pixels to the current DPI, e.g. 16 becomes 24 at 144 DPI.
     /// </summary>
-    private int Scale(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
+    private int Scale(int value) => (int)Math.Round(value * Theme.DeviceDpi / 96.0);
 }

@@ -58,7 +58,7 @@ internal sealed class FileTypesView : UserControl
             Font = Theme.Font(10.5f),
             ForeColor = Theme.Text,
             BackColor = Theme.Surface,
-            PlaceholderText = "Erweiterung suchen …",
+            AccessibleDescription = "Erweiterung suchen …",
             AccessibleName = "Erweiterung suchen"
         };
         searchHost.Controls.Add(icon);
@@ -608,7 +608,7 @@ internal sealed class FileTypesView : UserControl
     /// This converts 96-DPI design pixels to the control's DPI. For example, at 144 DPI, 10 becomes
     /// 15.
     /// </summary>
-    private int Scale(int value) => (int)Math.Round(value * DeviceDpi / 96d);
+    private int Scale(int value) => (int)Math.Round(value * Theme.DeviceDpi / 96d);
 
     protected override bool ProcessCmdKey(ref Message message, Keys keyData)
     {

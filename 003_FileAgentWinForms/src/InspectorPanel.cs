@@ -378,7 +378,7 @@ internal sealed class InspectorPanel : CardPanel
     /// Converts 96-DPI design units to the current DPI. At 144 DPI, 16 becomes 24 and 34 becomes
     /// 51.
     /// </summary>
-    private int Scale(int value) => (int)Math.Round(value * DeviceDpi / 96d);
+    private int Scale(int value) => (int)Math.Round(value * Theme.DeviceDpi / 96d);
 
     /// <summary>One label/value cell of the statistic grid.</summary>
     private sealed class StatBlock : Panel

@@ -198,7 +198,7 @@ internal sealed class IssuesPanel : CardPanel
         base.Dispose(disposing);
     }
 
-    private int Scale(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
+    private int Scale(int value) => (int)Math.Round(value * Theme.DeviceDpi / 96.0);
 }
 
 internal static class AppIconAssets

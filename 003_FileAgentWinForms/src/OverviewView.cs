@@ -956,7 +956,8 @@ internal sealed partial class OverviewView : UserControl
         var fill = drive.TotalSize == 0 ? 0 : (double)used / drive.TotalSize;
         // Compares the root of the system directory, for example "C:\", with the drive root after
         // trimming backslashes from both, ignoring case.
-        var system = string.Equals(Path.GetPathRoot(Environment.SystemDirectory)?.TrimEnd('\\'), drive.RootPath.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+        // Under Mono the system directory is empty, which GetPathRoot refuses; no drive is the system drive there.
+        var system = Environment.SystemDirectory.Length > 0 && string.Equals(Path.GetPathRoot(Environment.SystemDirectory)?.TrimEnd('\\'), drive.RootPath.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
         var nearlyFull = fill > 0.9;
 
         var iconHost = new IconTile
@@ -1136,7 +1137,7 @@ internal sealed partial class OverviewView : UserControl
     /// <summary>
     /// Converts 96-DPI pixels to the control's DPI. Example: at 144 DPI, S(24) is 36.
     /// </summary>
-    private int S(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
+    private int S(int value) => (int)Math.Round(value * Theme.DeviceDpi / 96.0);
 
     private static async Task<IReadOnlyList<DriveSnapshot>> LoadDriveSnapshotsAsync(CancellationToken cancellationToken)
     {

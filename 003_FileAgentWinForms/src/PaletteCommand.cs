@@ -1,6 +1,3 @@
-using FileAgent.WinForms.Drawing;
-using FileAgent.WinForms.Overlays;
-
 namespace FileAgent.WinForms;
 
 /// <summary>

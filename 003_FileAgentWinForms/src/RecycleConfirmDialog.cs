@@ -200,7 +200,7 @@ sealed class RecycleConfirmDialog : Form
         }
 
         // At 144 DPI the radius becomes 30.
-        using var path = Theme.RoundedRectangle(new RectangleF(0, 0, Width, Height), DialogRadius * DeviceDpi / 96f);
+        using var path = Theme.RoundedRectangle(new RectangleF(0, 0, Width, Height), DialogRadius * Theme.DeviceDpi / 96f);
         var previous = Region;
         Region = new Region(path);
         // The old region is disposed only after the new one is in place.
@@ -213,7 +213,7 @@ sealed class RecycleConfirmDialog : Form
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         using var border = new Pen(Theme.BorderStrong);
         // The half-pixel inset keeps the 1-pixel border inside the rounded clip region.
-        using var path = Theme.RoundedRectangle(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), DialogRadius * DeviceDpi / 96f);
+        using var path = Theme.RoundedRectangle(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), DialogRadius * Theme.DeviceDpi / 96f);
         e.Graphics.DrawPath(border, path);
     }
 

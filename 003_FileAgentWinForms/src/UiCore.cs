@@ -201,7 +201,7 @@ internal sealed class ToastPanel : Control
         base.Dispose(disposing);
     }
 
-    private int Scale(int value) => (int)Math.Round(value * DeviceDpi / 96d);
+    private int Scale(int value) => (int)Math.Round(value * Theme.DeviceDpi / 96d);
 }
 
 // ═══════════════════════════════════════════════════════════════════════════
@@ -261,7 +261,7 @@ internal sealed class TreemapControl : Control
     {
         // The copy makes later lookups by name ignore case, whatever comparer the caller's
         // dictionary uses.
-        _hiddenEntries = new Dictionary<string, long>(hiddenEntries, StringComparer.OrdinalIgnoreCase);
+        _hiddenEntries = hiddenEntries.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
         RebuildLayout();
         Invalidate();
     }

@@ -9,23 +9,33 @@ internal static class TreemapLayoutEngine
     /// </summary>
     private const int MaximumFolderTiles = 79;
 
-    public static IReadOnlyList<TreemapLayoutItem> Create(DirectoryNode root, RectangleF bounds)
+    /// <summary>
+    /// hiddenEntries maps the paths of entries the view hides (already in the recycle bin) to their
+    /// sizes. Hidden folders get no tile, and hidden bytes leave the folder tiles holding them and
+    /// the direct-files tile.
+    /// </summary>
+    public static IReadOnlyList<TreemapLayoutItem> Create(DirectoryNode root, RectangleF bounds,
+        IReadOnlyDictionary<string, long>? hiddenEntries = null)
     {
         if (bounds.Width <= 1f || bounds.Height <= 1f)
         {
             return [];
         }
 
-        var folders = root.Children
-            .Where(node => node.AllocatedSize > 0)
-            .OrderByDescending(node => node.AllocatedSize)
+        hiddenEntries ??= new Dictionary<string, long>();
+        var sizes = root.Children
+            .Where(node => !hiddenEntries.ContainsKey(node.Path))
+            .ToDictionary(node => node, node => node.AllocatedSize - HiddenBytesInside(node.Path, hiddenEntries));
+        var folders = sizes.Keys
+            .Where(node => sizes[node] > 0)
+            .OrderByDescending(node => sizes[node])
             .ThenBy(node => node.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToArray();
 
         var entries = new List<TreemapEntry>(Math.Min(folders.Length + 2, MaximumFolderTiles + 2));
         foreach (var folder in folders.Take(MaximumFolderTiles))
         {
-            entries.Add(new TreemapEntry(folder, folder.Name, folder.Path, folder.AllocatedSize, folder.IsApproximate));
+            entries.Add(new TreemapEntry(folder, folder.Name, folder.Path, sizes[folder], folder.IsApproximate));
         }
 
         if (folders.Length > MaximumFolderTiles)
@@ -35,16 +45,16 @@ internal static class TreemapLayoutEngine
                 Node: null,
                 Label: $"Weitere {remaining.Length:N0} Ordner",
                 Path: root.Path,
-                AllocatedSize: SumSizes(remaining),
+                AllocatedSize: SumSizes(remaining.Select(node => sizes[node])),
                 IsApproximate: remaining.Any(node => node.IsApproximate)));
         }
 
         // Sums every subfolder, including those folded into the remainder tile, so that what the
         // root holds beyond that is counted as files stored directly in it.
-        var directFileBytes = SumSizes(folders);
+        var directFileBytes = SumSizes(folders.Select(node => sizes[node]));
         // Clamped at zero because the subfolders can add up to more than the root, for example
         // when sizes are approximate or saturated.
-        var filesHere = Math.Max(0L, root.AllocatedSize - directFileBytes);
+        var filesHere = Math.Max(0L, root.AllocatedSize - HiddenBytesInside(root.Path, hiddenEntries) - directFileBytes);
         if (filesHere > 0)
         {
             entries.Add(new TreemapEntry(
@@ -209,14 +219,26 @@ internal static class TreemapLayoutEngine
             colorIndex));
     }
 
-    private static long SumSizes(IEnumerable<DirectoryNode> nodes)
+    /// <summary>
+    /// Bytes of the hidden entries below folder, at any depth; the folder itself does not count.
+    /// </summary>
+    private static long HiddenBytesInside(string folder, IReadOnlyDictionary<string, long> hiddenEntries)
+    {
+        var prefix = folder.TrimEnd('\\', '/');
+        return SumSizes(hiddenEntries
+            .Where(entry => entry.Key.Length > prefix.Length + 1 && entry.Key[prefix.Length] is '\\' or '/' &&
+                entry.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            .Select(entry => entry.Value));
+    }
+
+    private static long SumSizes(IEnumerable<long> sizes)
     {
         long total = 0;
-        foreach (var node in nodes)
+        foreach (var size in sizes)
         {
             // Negative sizes count as zero, and a sum that would overflow saturates at
             // long.MaxValue instead of wrapping.
-            var value = Math.Max(0, node.AllocatedSize);
+            var value = Math.Max(0, size);
             if (long.MaxValue - total < value)
             {
                 return long.MaxValue;

@@ -35,7 +35,7 @@ public sealed class FileAppLogger : IAppLogger
             try
             {
                 Directory.CreateDirectory(_directory);
-                File.AppendAllText(Path.Combine(_directory, $"FileAgent-{now:yyyy-MM-dd}.log"), line, Encoding.UTF8);
+                File.AppendAllText(Path.Combine(_directory, $"FileAgent-{now:yyyy-MM-dd}.log"), line, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {

@@ -7,6 +7,8 @@ internal sealed class LargestFilesView : UserControl
     private readonly DataGridView _grid;
     private readonly ComboBox _limitBox;
     private readonly Label _emptyState;
+    private readonly Label _subtitle;
+    private string? _extensionFilter;
     private readonly ShellIconProvider _iconProvider = new();
     private IReadOnlyList<FileAgent.Core.LargestFileEntry> _items = Array.Empty<FileAgent.Core.LargestFileEntry>();
     private int _limit = 100;
@@ -19,7 +21,7 @@ internal sealed class LargestFilesView : UserControl
 
         var header = new Panel { Dock = DockStyle.Top, Height = 70, BackColor = Theme.Background };
         header.Controls.Add(new Label { AutoSize = true, Text = "Größte Dateien", Font = Theme.Font(18, FontStyle.Bold), ForeColor = Theme.PrimaryDark, Location = new Point(2, 0) });
-        header.Controls.Add(new Label { AutoSize = true, Text = "Die größten Einzeldateien des aktuellen Scan-Ziels.", Font = Theme.Font(9.5f), ForeColor = Theme.MutedText, Location = new Point(4, 38) });
+        header.Controls.Add(_subtitle = new Label { AutoSize = true, Text = "Die größten Einzeldateien des aktuellen Scan-Ziels.", Font = Theme.Font(9.5f), ForeColor = Theme.MutedText, Location = new Point(4, 38) });
         // Width here is only the initial size of the control. The Resize handler on the header
         // sets the real position later.
         _limitBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Font = Theme.Font(9.25f), Size = new Size(160, 34), Anchor = AnchorStyles.Top | AnchorStyles.Right, Location = new Point(Width - 170, 10) };
@@ -57,6 +59,8 @@ internal sealed class LargestFilesView : UserControl
         // and the card fills what remains.
         Controls.Add(card);
         Controls.Add(header);
+        // The filter set from the file types page holds while the page is shown.
+        VisibleChanged += (_, _) => { if (!Visible && _extensionFilter is not null) SetExtensionFilter(null); };
     }
 
     /// <summary>
@@ -69,7 +73,21 @@ internal sealed class LargestFilesView : UserControl
     public Action<string>? CopyRequested { get; set; }
 
     [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-    public Action<string>? RecycleRequested { get; set; }
+    public Action<IReadOnlyList<RecycleSelection>>? RecycleRequested { get; set; }
+
+    public event Action<string>? FolderRequested;
+
+    /// <summary>
+    /// Shows only the largest files with this extension; null shows all.
+    /// </summary>
+    public void SetExtensionFilter(string? extension)
+    {
+        _extensionFilter = extension;
+        _subtitle.Text = extension is null
+            ? "Die größten Einzeldateien des aktuellen Scan-Ziels."
+            : $"Die größten {extension}-Dateien des aktuellen Scan-Ziels.";
+        ReloadRows();
+    }
 
     public void SetResult(FileAgent.Core.ScanResult? result)
     {
@@ -83,7 +101,7 @@ internal sealed class LargestFilesView : UserControl
     {
         // Clearing first makes a limit change replace the rows instead of appending to them.
         _grid.Rows.Clear();
-        foreach (var item in _items.Take(_limit))
+        foreach (var item in _items.Where(item => _extensionFilter is null || string.Equals(item.Extension, _extensionFilter, StringComparison.OrdinalIgnoreCase)).Take(_limit))
         {
             // DateTime.MinValue marks an unknown write time and shows as a dash. "g" uses the
             // current culture's short date and time.
@@ -110,9 +128,15 @@ internal sealed class LargestFilesView : UserControl
         menu.Items.Add("Im Explorer öffnen", null, (_, _) => InvokeForSelected(OpenRequested));
         menu.Items.Add("Pfad kopieren", null, (_, _) => InvokeForSelected(CopyRequested));
         menu.Items.Add(new ToolStripSeparator());
-        menu.Items.Add("In den Papierkorb verschieben", null, (_, _) => InvokeForSelected(RecycleRequested)).ForeColor = Color.FromArgb(178, 61, 61);
+        menu.Items.Add("Ordner in der Analyse zeigen", null, (_, _) => InvokeForSelected(path => FolderRequested?.Invoke(Path.GetDirectoryName(path)!)));
+        menu.Items.Add(new ToolStripSeparator());
+        menu.Items.Add("In den Papierkorb verschieben", null, (_, _) => InvokeForSelected(path => RecycleRequested?.Invoke(SelectedEntries()))).ForeColor = Color.FromArgb(178, 61, 61);
         _grid.ContextMenuStrip = menu;
     }
+
+    private IReadOnlyList<RecycleSelection> SelectedEntries() => _grid.SelectedRows.Cast<DataGridViewRow>()
+        .Select(row => row.Tag).OfType<FileAgent.Core.LargestFileEntry>()
+        .Select(item => new RecycleSelection(item.Path, false, item.AllocatedSize, 1)).ToArray();
 
     private void InvokeForSelected(Action<string>? action)
     {

@@ -167,7 +167,7 @@ internal sealed class MainForm : Form
             BackColor = Theme.Background
         };
         _workspace.RowStyles.Add(new RowStyle(SizeType.Absolute, 136F));
-        _workspace.RowStyles.Add(new RowStyle(SizeType.Absolute));
+        _workspace.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         _workspace.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
         _workspace.RowStyles.Add(new RowStyle(SizeType.Absolute, 52F));
         _rootLayout.Controls.Add(_workspace, 1, 0);
@@ -1318,7 +1318,6 @@ internal sealed class MainForm : Form
         {
             Description = "Ordner für die Speicheranalyse auswählen",
             ShowNewFolderButton = false,
-            UseDescriptionForTitle = true,
             SelectedPath = Directory.Exists(_targetBox.Text) ? _targetBox.Text : string.Empty
         };
 
@@ -1341,7 +1340,7 @@ internal sealed class MainForm : Form
         {
             AppView.FileTypes => CsvExportKind.FileTypes,
             AppView.LargestFiles => CsvExportKind.LargestFiles,
-            _ => CsvExportKind.Folders
+            _ => CsvExportKind.Hierarchy
         };
         var name = kind switch
         {

@@ -61,9 +61,9 @@ internal sealed class IssuesPanel : CardPanel
     {
         ScanIssueKind.AccessDenied => "Zugriff verweigert",
         ScanIssueKind.NotFound => "Nicht mehr vorhanden",
-        ScanIssueKind.Io => "Lesefehler",
-        ScanIssueKind.ReparsePoint => "Verknüpfung übersprungen",
-        ScanIssueKind.Estimated => "Größe geschätzt",
+        ScanIssueKind.IoError => "Lesefehler",
+        ScanIssueKind.ReparsePointSkipped => "Verknüpfung übersprungen",
+        ScanIssueKind.SizeEstimated => "Größe geschätzt",
         _ => "Sonstige Hinweise"
     };
 

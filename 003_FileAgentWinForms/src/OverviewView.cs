@@ -258,7 +258,7 @@ internal sealed partial class OverviewView : UserControl
         LayoutCanvas();
     }
 
-    public void SetLastResult(ScanResult? result, bool fromCache)
+    public void SetLastResult(ScanResult? result, bool fromCache = false)
     {
         _lastResult = result;
         _lastFromCache = fromCache;

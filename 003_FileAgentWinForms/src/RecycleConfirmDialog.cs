@@ -93,7 +93,7 @@ sealed class RecycleConfirmDialog : Form
             AutoSize = false,
             Dock = DockStyle.Top,
             Height = 64,
-            Text = $"{itemPhrase} mit {SizeFormatter.Format(allocatedSize, includeBytes: false)} {verb} in den Windows-Papierkorb verschoben. " +
+            Text = $"{itemPhrase} mit {SizeFormatter.Format(allocatedSize, approximate: false)} {verb} in den Windows-Papierkorb verschoben. " +
                    "Mit Strg+Z oder über den Papierkorb lässt sich die Aktion rückgängig machen.",
             Font = Theme.Font(11.25f),
             ForeColor = Theme.SubtleText

@@ -1390,10 +1390,10 @@ internal sealed class MainForm : Form
     {
         try
         {
-            // A file is selected in a new Explorer window. A folder is opened through the shell.
+            // A file is selected in a new Explorer window. A folder is opened in Explorer.
             var startInfo = File.Exists(path)
                 ? new ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true }
-                : new ProcessStartInfo(path) { UseShellExecute = true };
+                : new ProcessStartInfo("explorer.exe", $"\"{path}\"") { UseShellExecute = true };
             Process.Start(startInfo);
         }
         catch (Exception exception) when (exception is Win32Exception or InvalidOperationException)

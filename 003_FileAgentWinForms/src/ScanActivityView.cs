@@ -40,6 +40,8 @@ internal sealed class ScanActivityView : CardPanel
         _activityLine = new ActivityLineControl { AccessibleName = "Analyse läuft" };
         Controls.AddRange([_stateChip, _title, _path, _pauseButton, _cancelButton, _progressBar, _activityLine,
             _filesStat, _foldersStat, _sizeStat, _issuesStat, _elapsedStat, _remainingStat]);
+        // The workspace row sizes itself to this height.
+        Height = Theme.Scale(136);
     }
 
     public event Action? CancelRequested;
@@ -123,12 +125,10 @@ internal sealed class ScanActivityView : CardPanel
         _pauseButton.Enabled = _cancelButton.Enabled = false;
     }
 
-    public override Size GetPreferredSize(Size proposedSize) => new(proposedSize.Width, Theme.Scale(136));
-
     protected override void OnLayout(LayoutEventArgs levent)
     {
         base.OnLayout(levent);
-        if (_remainingStat is null)
+        if (_activityLine is null)
         {
             return;
         }

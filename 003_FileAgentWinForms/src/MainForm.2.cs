@@ -862,8 +862,8 @@ internal sealed class MainForm : Form
         var progress = new Progress<ScanProgress>(scanProgress =>
         {
             // Progress<T> may still deliver queued reports after a close was requested or the form
-            // was disposed. These are ignored.
-            if (_closeAfterScan || IsDisposed)
+            // was disposed, or after the scan ended. These are ignored.
+            if (_closeAfterScan || IsDisposed || !_isScanning)
             {
                 return;
             }
@@ -1028,7 +1028,9 @@ internal sealed class MainForm : Form
 
         var progress = new Progress<ScanProgress>(scanProgress =>
         {
-            if (_closeAfterScan || IsDisposed || _isPaused)
+            // A refresh of a small folder can finish before its last report arrives; that report
+            // must not overwrite the final status.
+            if (_closeAfterScan || IsDisposed || _isPaused || !_isScanning)
             {
                 return;
             }

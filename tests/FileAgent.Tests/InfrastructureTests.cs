@@ -139,6 +139,21 @@ public sealed class InfrastructureTests
         Assert.Contains("FEHLER ScanFailed: System.IO.IOException: Zeile 1 | Zeile 2", lines[1]);
     }
 
+    [Fact]
+    public async Task RecycleBinRefusesTheScanTargetAndADriveRootBeforeMovingAnything()
+    {
+        using var folder = TestFolder.CreateSampleTree();
+        IRecycleBinService recycleBin = new WindowsRecycleBinService();
+
+        var scanTarget = await recycleBin.MoveToRecycleBinAsync([folder.Path("a.txt"), folder.Root], folder.Root);
+        var driveRoot = await recycleBin.MoveToRecycleBinAsync([Path.GetPathRoot(folder.Root)!], folder.Root);
+
+        Assert.Equal((false, 0), (scanTarget.Succeeded, scanTarget.DeletedCount));
+        Assert.Contains("Scan-Ziel", scanTarget.ErrorMessage);
+        Assert.Contains("Laufwerkswurzeln", driveRoot.ErrorMessage);
+        Assert.True(File.Exists(folder.Path("a.txt")));
+    }
+
     private static string Describe(DirectoryNode node) =>
         $"{node.Path}|{node.Name}|{node.LastWriteTime:O}|{node.AllocatedSize}|{node.FileCount}|{node.DirectoryCount}|{node.IsApproximate}|"
         + string.Join(",", node.Files) + "[" + string.Join(";", node.Children.Select(Describe)) + "]";

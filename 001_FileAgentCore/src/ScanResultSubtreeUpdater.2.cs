@@ -62,7 +62,7 @@ public static class ScanResultSubtreeUpdater
                 .ToArray(),
             mergedIssues,
             mergedIssueCount,
-            false,
+            current.IsCancelled || refreshed.IsCancelled,
             current.StartedAt,
             refreshed.CompletedAt);
     }

@@ -55,8 +55,9 @@ public static class ScanResultSubtreeUpdater
                 + refreshed.TotalIssueCount
         );
 
-        // The result is always marked not cancelled. The start time comes from the current scan
-        // and the completion time from the refreshed one.
+        // The result is marked cancelled when either scan was, so partial data is not shown as
+        // complete. The start time comes from the current scan and the completion time from the
+        // refreshed one.
         return new ScanResult(
             current.RootPath,
             root,
@@ -77,7 +78,7 @@ public static class ScanResultSubtreeUpdater
                 .ToArray(),
             issues,
             totalIssueCount,
-            false,
+            current.IsCancelled || refreshed.IsCancelled,
             current.StartedAt,
             refreshed.CompletedAt
         );

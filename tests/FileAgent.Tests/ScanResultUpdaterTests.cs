@@ -52,7 +52,8 @@ public sealed class ScanResultUpdaterTests
         Assert.Equal(".mp4", merged.FileTypes[0].Extension);
         Assert.Equal([folder.Path("sub", "new")], merged.Issues.Select(issue => issue.Path));
         Assert.Equal(3 + 2, merged.TotalIssueCount);
-        Assert.False(merged.IsCancelled);
+        // A partial scan stays partial after a folder refresh.
+        Assert.True(merged.IsCancelled);
         Assert.Equal(current.StartedAt, merged.StartedAt);
         Assert.Equal(refreshed.CompletedAt, merged.CompletedAt);
         Assert.Equal(45_056, current.Root.AllocatedSize);

@@ -361,6 +361,13 @@ public sealed class WindowsRecycleBinService : IRecycleBinService
         dynamic item = itemObject;
         var path = Convert.ToString(item.Path) ?? string.Empty;
         var name = Convert.ToString(item.Name) ?? string.Empty;
+        // The shell hides known extensions in the display name, but the bin's own file keeps the
+        // original one, so it is added back for the comparisons with the original path.
+        var extension = Path.GetExtension(path);
+        if (!name.EndsWith(extension, StringComparison.OrdinalIgnoreCase))
+        {
+            name += extension;
+        }
 
         dynamic folderForDetails = folder;
         // Detail column 1 is stored as the folder the item was deleted from. IsOriginalPath

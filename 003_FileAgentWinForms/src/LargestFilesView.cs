@@ -49,6 +49,16 @@ internal sealed class LargestFilesView : UserControl
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "Geändert", HeaderText = "Letzte Änderung", Width = 145 });
         // RowIndex is -1 for the header row, so double-clicking a header opens nothing.
         _grid.CellDoubleClick += (_, eventArgs) => { if (eventArgs.RowIndex >= 0) InvokeForSelected(OpenRequested); };
+        // Right-clicking a row that is not selected makes it the current and only selected row, so
+        // the context menu acts on the clicked file.
+        _grid.CellMouseDown += (_, eventArgs) =>
+        {
+            if (eventArgs.Button == MouseButtons.Right && eventArgs.RowIndex >= 0 && !_grid.Rows[eventArgs.RowIndex].Selected)
+            {
+                _grid.ClearSelection();
+                _grid.CurrentCell = _grid[Math.Max(0, eventArgs.ColumnIndex), eventArgs.RowIndex];
+            }
+        };
         ConfigureContextMenu();
         card.Controls.Add(_grid);
 

@@ -75,6 +75,11 @@ public sealed class WindowTests
             Click(grid.ContextMenuStrip!, "In den Papierkorb verschieben");
             Assert.Equal(folder.Path("sub", "deep"), folderRequested);
             Assert.Equal([(folder.Path("sub", "deep", "c.jpg"), 8_192L)], recycle!.Select(item => (item.Path, item.AllocatedSize)));
+            // A right-click on another row makes the menu act on that row.
+            typeof(DataGridView).GetMethod("OnCellMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(grid, [new DataGridViewCellMouseEventArgs(1, 0, 5, 5, new MouseEventArgs(MouseButtons.Right, 1, 0, 0, 0))]);
+            Click(grid.ContextMenuStrip!, "In den Papierkorb verschieben");
+            Assert.Equal([folder.Path("sub", "b.jpg")], recycle.Select(item => item.Path));
 
             view.SetExtensionFilter(null);
             Assert.Equal(5, grid.Rows.Count);

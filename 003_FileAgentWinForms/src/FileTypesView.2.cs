@@ -64,6 +64,8 @@ internal sealed class FileTypesView : UserControl
             BackColor = Color.White
         };
         gridCard.Controls.Add(_emptyState);
+        // Added after the fill-docked grid, so it is brought to the front to be seen over it.
+        _emptyState.BringToFront();
 
         var chartCard = new CardPanel { Dock = DockStyle.Fill, Padding = new Padding(12) };
         _chart = new DonutChartControl { Dock = DockStyle.Fill };
@@ -98,6 +100,8 @@ internal sealed class FileTypesView : UserControl
                 SizeFormatter.Format(item.AllocatedSize, item.IsApproximate),
                 $"{share:0.0} %");
             _grid.Rows[rowIndex].Cells[0].ToolTipText = $"Windows-Symbol für {item.Extension}";
+            // Painting reads the item from Tag, so the bar follows its row when a column is sorted.
+            _grid.Rows[rowIndex].Tag = item;
         }
 
         _chart.SetData(_items);
@@ -106,8 +110,8 @@ internal sealed class FileTypesView : UserControl
     private void GridOnCellPainting(object? sender, DataGridViewCellPaintingEventArgs e)
     {
         // Column 4 is "Belegt". Adding or reordering columns shifts this index. Header rows and
-        // rows past the current item list are painted normally.
-        if (e.RowIndex < 0 || e.ColumnIndex != 4 || e.RowIndex >= _items.Count)
+        // rows without an item are painted normally.
+        if (e.RowIndex < 0 || e.ColumnIndex != 4 || _grid.Rows[e.RowIndex].Tag is not FileTypeSummary summary)
         {
             return;
         }
@@ -115,7 +119,7 @@ internal sealed class FileTypesView : UserControl
         // Order matters: background first, then the bar, then content, so the size text is drawn
         // on top of the bar.
         e.PaintBackground(e.ClipBounds, true);
-        double fraction = Math.Clamp((double)_items[e.RowIndex].AllocatedSize / _totalSize, 0, 1);
+        double fraction = Math.Clamp((double)summary.AllocatedSize / _totalSize, 0, 1);
         // Bar width is proportional to the row's share of the total, inset 3 pixels horizontally
         // and 6 vertically.
         var rect = new Rectangle(e.CellBounds.X + 3, e.CellBounds.Y + 6, (int)((e.CellBounds.Width - 6) * fraction), e.CellBounds.Height - 12);

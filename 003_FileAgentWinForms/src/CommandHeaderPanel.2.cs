@@ -328,8 +328,8 @@ internal sealed class CommandHeaderPanel : Panel
         int buttonTop = (cardHeight - buttonHeight) / 2;
 
         // BrowseButton is positioned from ScanButton.Left, so ScanButton must be placed first.
-        ScanButton.SetBounds(contentWidth - rightPadding - browseWidth, buttonTop, browseWidth, buttonHeight);
-        BrowseButton.SetBounds(ScanButton.Left - innerGap - scanWidth, buttonTop, scanWidth, buttonHeight);
+        ScanButton.SetBounds(contentWidth - rightPadding - scanWidth, buttonTop, scanWidth, buttonHeight);
+        BrowseButton.SetBounds(ScanButton.Left - innerGap - browseWidth, buttonTop, browseWidth, buttonHeight);
 
         int pathRight = BrowseButton.Left - innerGap;
         int pathTop = ScaleLogical(9);

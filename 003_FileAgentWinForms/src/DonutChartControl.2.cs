@@ -52,11 +52,12 @@ internal sealed class DonutChartControl : Control
         {
             using var brush = new SolidBrush(Theme.MutedText);
             using var font = Theme.Font(10f);
-            e.Graphics.DrawString("Keine Dateitypen vorhanden", font, brush, ClientRectangle, new StringFormat
+            using var format = new StringFormat
             {
                 Alignment = StringAlignment.Center,
                 LineAlignment = StringAlignment.Center
-            });
+            };
+            e.Graphics.DrawString("Keine Dateitypen vorhanden", font, brush, ClientRectangle, format);
             return;
         }
 
@@ -82,13 +83,15 @@ internal sealed class DonutChartControl : Control
         using var primaryBrush = new SolidBrush(Theme.PrimaryDark);
         using var secondaryFont = Theme.Font(8.5f);
         using var secondaryBrush = new SolidBrush(Theme.MutedText);
-        e.Graphics.DrawString(SizeFormatter.Format(total), primaryFont, primaryBrush, hole, new StringFormat
+        using var centered = new StringFormat
         {
             Alignment = StringAlignment.Center,
             LineAlignment = StringAlignment.Center
-        });
+        };
+        e.Graphics.DrawString(SizeFormatter.Format(total), primaryFont, primaryBrush, hole, centered);
         var secondary = new Rectangle(hole.X, hole.Y + hole.Height / 2 + 15, hole.Width, 22);
-        e.Graphics.DrawString("zugeordnet", secondaryFont, secondaryBrush, secondary, new StringFormat { Alignment = StringAlignment.Center });
+        using var horizontallyCentered = new StringFormat { Alignment = StringAlignment.Center };
+        e.Graphics.DrawString("zugeordnet", secondaryFont, secondaryBrush, secondary, horizontallyCentered);
 
         int y = rect.Bottom + 24;
         // Legend rows stop once they would pass within 20 pixels of the bottom edge.

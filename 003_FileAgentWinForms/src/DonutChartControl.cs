@@ -57,8 +57,8 @@ internal sealed class DonutChartControl : Control
         {
             using var brush = new SolidBrush(Theme.MutedText);
             using var emptyFont = Theme.Font(9.0f);
-            g.DrawString("Keine Dateitypen vorhanden", emptyFont, brush, ClientRectangle,
-                new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+            using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            g.DrawString("Keine Dateitypen vorhanden", emptyFont, brush, ClientRectangle, format);
             return;
         }
         int legendRowHeight = Scale(24);

@@ -409,6 +409,11 @@ internal sealed class FileTypesView : UserControl
     {
         _chipBar.SuspendLayout();
         _chipBar.Controls.Clear();
+        // The old chips are disposed, so their handles do not pile up with every result.
+        foreach (var chip in _chips)
+        {
+            chip.Dispose();
+        }
         _chips.Clear();
 
         var all = CreateChip("Alle", null, $"{_items.Count:N0} Erweiterungen");

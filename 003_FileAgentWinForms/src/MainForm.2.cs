@@ -73,6 +73,10 @@ internal sealed class MainForm : Form
     private readonly List<PendingLiveRecycleOperation> _pendingLiveRecycleOperations = new();
     private bool _isRecycleOperation;
     private string? _pendingFolderRefreshPath;
+    /// <summary>
+    /// Raised with every sidebar target, so a drive query for an older target is discarded.
+    /// </summary>
+    private int _sidebarTargetVersion;
 
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     internal Func<DialogResult> ConfirmCloseDuringScan { get; set; }
@@ -487,6 +491,7 @@ internal sealed class MainForm : Form
 
     private void UpdateSidebarTarget(string? path, long allocatedSize, bool isApproximate, bool isCurrentResult)
     {
+        _sidebarTargetVersion++;
         if (string.IsNullOrWhiteSpace(path))
         {
             _sidebar.SetTarget(null, null, null, null);
@@ -511,6 +516,7 @@ internal sealed class MainForm : Form
 
     private async Task LoadSidebarDriveUsageAsync(string path, string caption, string label)
     {
+        var version = _sidebarTargetVersion;
         // DriveInfo only accepts drive roots, so network paths get no usage bar.
         if (path.StartsWith(@"\\", StringComparison.Ordinal))
         {
@@ -533,8 +539,9 @@ internal sealed class MainForm : Form
                 return (string.IsNullOrWhiteSpace(drive.VolumeLabel) ? "Lokaler Datenträger" : drive.VolumeLabel,
                     drive.TotalSize, drive.AvailableFreeSpace);
             }).WaitAsync(TimeSpan.FromSeconds(2), _lifetimeCancellation.Token).ConfigureAwait(true);
-            // A total size of zero, including the not-ready case, would divide by zero below.
-            if (IsDisposed || volume.Item2 <= 0)
+            // A total size of zero, including the not-ready case, would divide by zero below. A
+            // newer target shown meanwhile keeps its own usage.
+            if (IsDisposed || volume.Item2 <= 0 || version != _sidebarTargetVersion)
             {
                 return;
             }

@@ -69,12 +69,13 @@ internal sealed class IssuesPanel : CardPanel
 
     public void SetIssues(IReadOnlyList<ScanIssue> issues, long totalCount)
     {
-        // The labels from the previous call are removed and disposed, so repeated calls neither
-        // pile up controls nor keep their handles.
+        // The labels from the previous call are removed from the panel and the tooltip and
+        // disposed, so repeated calls neither pile up controls nor keep their handles.
         foreach ((Label summary, Label path) in _groups)
         {
             Controls.Remove(summary);
             Controls.Remove(path);
+            _toolTip.SetToolTip(path, null);
             summary.Dispose();
             path.Dispose();
         }

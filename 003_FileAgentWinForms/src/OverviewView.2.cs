@@ -179,6 +179,8 @@ internal sealed partial class OverviewView : UserControl
         if (IsDisposed || cancellationToken.IsCancellationRequested) return;
 
         _cards.SuspendLayout();
+        // Removed cards and labels are disposed, so their handles do not pile up.
+        foreach (var control in _cards.Controls.Cast<Control>().ToArray()) control.Dispose();
         _cards.Controls.Clear();
         foreach (var drive in drives)
             _cards.Controls.Add(CreateDriveCard(drive));
@@ -264,6 +266,8 @@ internal sealed partial class OverviewView : UserControl
     private void ShowCardMessage(string message)
     {
         _cards.SuspendLayout();
+        // Removed cards and labels are disposed, so their handles do not pile up.
+        foreach (var control in _cards.Controls.Cast<Control>().ToArray()) control.Dispose();
         _cards.Controls.Clear();
         _cards.Controls.Add(new Label
         {

@@ -246,11 +246,13 @@ internal sealed partial class OverviewView : UserControl
         // Whitespace-only paths are stored as null.
         _recentPath = string.IsNullOrWhiteSpace(path) ? null : path;
         // A loaded result for a different target would be stale, so it is dropped and the category
-        // card falls back to its empty state. Clearing the path also drops the result.
+        // card and the issue count fall back to their empty state. Clearing the path also drops
+        // the result.
         if (_lastResult is not null && (_recentPath is null || !PathsEqual(_lastResult.RootPath, _recentPath)))
         {
             _lastResult = null;
             UpdateCategories();
+            UpdateHeroStats();
         }
 
         UpdateLastCard();
@@ -726,7 +728,15 @@ internal sealed partial class OverviewView : UserControl
         }
         else
         {
-            _drivesMessage.Visible = false;
+            // While a reload is pending or after it failed, the loading or error text stands above
+            // the cards that are still shown.
+            _drivesMessage.Visible = !_drivesLoaded;
+            if (!_drivesLoaded)
+            {
+                _drivesMessage.SetBounds(margin, y + S(4), content, S(22));
+                y += S(40);
+            }
+
             // Three columns from 1000 scaled pixels, two from 640, otherwise one.
             var columns = content >= S(1000) ? 3 : content >= S(640) ? 2 : 1;
             var cardWidth = (content - (columns - 1) * gap) / columns;

@@ -49,10 +49,13 @@ internal sealed class ToastPanel : Control
         Controls.Add(_title); Controls.Add(_detail); Controls.Add(_undoButton); Controls.Add(_closeButton);
         _timer = new System.Windows.Forms.Timer { Interval = 8000 };
         _timer.Tick += (_, _) => Hide();
-        // Hovering pauses auto-close, and leaving restarts the full interval. A toast that is
-        // already hidden is not re-armed.
-        MouseEnter += (_, _) => _timer.Stop();
-        MouseLeave += (_, _) => { if (Visible) _timer.Start(); };
+        // Hovering the toast or its labels and buttons pauses auto-close, and leaving the toast
+        // restarts the full interval. A toast that is already hidden is not re-armed.
+        foreach (var control in new Control[] { this, _title, _detail, _undoButton, _closeButton })
+        {
+            control.MouseEnter += (_, _) => _timer.Stop();
+            control.MouseLeave += (_, _) => { if (Visible && !ClientRectangle.Contains(PointToClient(Cursor.Position))) _timer.Start(); };
+        }
     }
 
     [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]

@@ -4,9 +4,9 @@
 # Without a display it runs in a virtual one (xvfb-run). Explorer is the stand-in in stubs/explorer.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
-dotnet build "$here/003_FileAgentWinForms/FileAgent.WinForms.csproj" -nologo -v q
+dotnet build "$here/FileAgent.WinForms/FileAgent.WinForms.csproj" -nologo -v q
 export PATH="$here/stubs/explorer:$PATH"
-program="$here/003_FileAgentWinForms/bin/Debug/net48/FileAgent.WinForms.exe"
+program="$here/FileAgent.WinForms/bin/Debug/net48/FileAgent.WinForms.exe"
 if [ -n "${DISPLAY:-}" ]; then
   exec mono "$program" "$@"
 fi

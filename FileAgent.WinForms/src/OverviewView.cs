@@ -888,16 +888,16 @@ internal sealed partial class OverviewView : UserControl
                 continue;
             }
 
-            var width2 = Math.Min(innerWidth, button.GetPreferredSize(Size.Empty).Width);
+            var buttonWidth = Math.Min(innerWidth, button.GetPreferredSize(Size.Empty).Width);
             // Buttons go left to right. A button that would overflow after the first is dropped
             // rather than wrapped.
-            if (x > pad && x + width2 > pad + innerWidth)
+            if (x > pad && x + buttonWidth > pad + innerWidth)
             {
                 break;
             }
 
-            button.SetBounds(x, actionY, width2, button.Height);
-            x += width2 + S(8);
+            button.SetBounds(x, actionY, buttonWidth, button.Height);
+            x += buttonWidth + S(8);
         }
     }
 

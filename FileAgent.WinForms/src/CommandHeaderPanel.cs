@@ -360,7 +360,7 @@ internal sealed class CommandHeaderPanel : Panel
         var panelPadding = ScaleLogical(24);
         // This is the width of the target card, not an x coordinate. At 96 DPI and a width of 1200
         // it is 1200 − 48 = 1152; it never drops below 480 logical pixels.
-        var contentRight = Math.Max(ScaleLogical(480), ClientSize.Width - panelPadding * 2);
+        var contentWidth = Math.Max(ScaleLogical(480), ClientSize.Width - panelPadding * 2);
         _content.SetBounds(
             ScaleLogical(16),
             0,
@@ -421,13 +421,13 @@ internal sealed class CommandHeaderPanel : Panel
         var cardTop = ScaleLogical(16);
         var cardHeight = ScaleLogical(56);
         _targetCard.Radius = ScaleLogical(8);
-        _targetCard.SetBounds(panelPadding, cardTop, contentRight, cardHeight);
+        _targetCard.SetBounds(panelPadding, cardTop, contentWidth, cardHeight);
         var innerGap = ScaleLogical(8);
         // Buttons are centred in the card: (56 − 40) / 2 = 8 at 96 DPI.
         var buttonY = (cardHeight - commandHeight) / 2;
         var scanWidth = PreferredWidth(ScanButton, 132);
         var browseWidth = PreferredWidth(BrowseButton, 150);
-        ScanButton.SetBounds(contentRight - innerGap - scanWidth, buttonY, scanWidth, commandHeight);
+        ScanButton.SetBounds(contentWidth - innerGap - scanWidth, buttonY, scanWidth, commandHeight);
         BrowseButton.SetBounds(
             ScanButton.Left - innerGap - browseWidth,
             buttonY,

@@ -51,10 +51,10 @@ internal static class TreemapLayoutEngine
 
         // Sums every subfolder, including those folded into the remainder tile, so that what the
         // root holds beyond that is counted as files stored directly in it.
-        var directFileBytes = SumSizes(folders.Select(node => sizes[node]));
+        var subfolderBytes = SumSizes(folders.Select(node => sizes[node]));
         // Clamped at zero because the subfolders can add up to more than the root, for example
         // when sizes are approximate or saturated.
-        var filesHere = Math.Max(0L, root.AllocatedSize - HiddenBytesInside(root.Path, hiddenEntries) - directFileBytes);
+        var filesHere = Math.Max(0L, root.AllocatedSize - HiddenBytesInside(root.Path, hiddenEntries) - subfolderBytes);
         if (filesHere > 0)
         {
             entries.Add(new TreemapEntry(

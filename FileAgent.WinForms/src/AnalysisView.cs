@@ -212,7 +212,7 @@ internal sealed class AnalysisView : UserControl
 
         CardPanel treeCard = new() { Dock = DockStyle.Fill, Padding = new Padding(1) };
         _cardHeader = new Panel { Dock = DockStyle.Top, Height = 60, BackColor = Theme.Surface };
-        Label file = new() { AutoSize = true, Text = "Ordner und Dateien", Font = Theme.Font(12f, FontStyle.Bold), ForeColor = Theme.Text, Location = new Point(16, 12) };
+        Label treeTitle = new() { AutoSize = true, Text = "Ordner und Dateien", Font = Theme.Font(12f, FontStyle.Bold), ForeColor = Theme.Text, Location = new Point(16, 12) };
         _summary = new() { AutoSize = false, AutoEllipsis = true, Font = Theme.Font(9f, FontStyle.Regular), ForeColor = Theme.MutedText, Location = new Point(16, 36), Size = new Size(400, 18) };
         _stateChip = new ChipLabel { Visible = false, AccessibleName = "Stand der Analyse" };
         _expandDetailsButton = new ModernButton
@@ -224,7 +224,7 @@ internal sealed class AnalysisView : UserControl
         };
         Theme.StyleToolbarButton(_expandDetailsButton);
         _expandDetailsButton.Click += (_, _) => SetDetailsPanelCollapsed(false);
-        _cardHeader.Controls.Add(file);
+        _cardHeader.Controls.Add(treeTitle);
         _cardHeader.Controls.Add(_summary);
         _cardHeader.Controls.Add(_stateChip);
         _cardHeader.Controls.Add(_expandDetailsButton);

@@ -1066,15 +1066,15 @@ internal sealed class MainForm : Form
                 _statusDetails.Text = "Das bisherige Analyseergebnis bleibt unverändert.";
                 return;
             }
-            var rawMergedResult = ScanResultSubtreeUpdater.ReplaceSubtree(currentResult, refreshedSubtree);
-            ApplyScanResult(rawMergedResult, fromCache: false);
+            var mergedResult = ScanResultSubtreeUpdater.ReplaceSubtree(currentResult, refreshedSubtree);
+            ApplyScanResult(mergedResult, fromCache: false);
             _statusLabel.Text = "Ordner erfolgreich aktualisiert";
             _statusDetails.Text =
-                path + " · Stand " + rawMergedResult.CompletedAt.LocalDateTime.ToString("dd.MM.yyyy HH:mm:ss");
+                path + " · Stand " + mergedResult.CompletedAt.LocalDateTime.ToString("dd.MM.yyyy HH:mm:ss");
             _logger.Info(
                 "FolderRefreshCompleted",
                 $"Ordner={path}; Dateien={refreshedSubtree.Root.FileCount}");
-            _cacheSaveTask = PersistScanCacheAsync(rawMergedResult);
+            _cacheSaveTask = PersistScanCacheAsync(mergedResult);
         }
         catch (OperationCanceledException) when (_scanCancellation?.IsCancellationRequested == true)
         {

@@ -1161,11 +1161,11 @@ internal sealed class MainForm : Form
         _statusLabel.Text = result.IsCancelled
             ? "Analyse abgebrochen – Teilergebnis"
             : "Analyse abgeschlossen";
-        var hiddenHint = result.Root.IsApproximate ? " · enthält Näherungswerte" : string.Empty;
+        var approximateHint = result.Root.IsApproximate ? " · enthält Näherungswerte" : string.Empty;
         _statusDetails.Text =
             $"{SizeFormatter.Format(result.Root.AllocatedSize, result.Root.IsApproximate)} · "
             + $"{result.Root.FileCount:N0} Dateien · {result.Root.DirectoryCount:N0} Ordner · "
-            + $"{result.TotalIssueCount:N0} Hinweise · {result.Duration:mm\\:ss}{hiddenHint}";
+            + $"{result.TotalIssueCount:N0} Hinweise · {result.Duration:mm\\:ss}{approximateHint}";
         _logger.Info(
             "ScanCompleted",
             $"Dateien={result.Root.FileCount}; Ordner={result.Root.DirectoryCount}; "

@@ -170,7 +170,7 @@ internal sealed class MainForm : Form
             Margin = Padding.Empty,
             BackColor = Theme.Background
         };
-        _workspace.RowStyles.Add(new RowStyle(SizeType.Absolute, 136F));
+        _workspace.RowStyles.Add(new RowStyle(SizeType.Absolute, CommandHeaderPanel.TotalHeight));
         _workspace.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         _workspace.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
         _workspace.RowStyles.Add(new RowStyle(SizeType.Absolute, 52F));
@@ -584,7 +584,7 @@ internal sealed class MainForm : Form
         _commandHeader.SetTargetBarVisible(targetBarVisible);
         _commandHeader.SetResultActionsVisible(!targetBarVisible);
         // The header row is 136 pixels when it shows the target bar and 64 pixels otherwise.
-        _workspace.RowStyles[0].Height = targetBarVisible ? 136F : 64F;
+        _workspace.RowStyles[0].Height = targetBarVisible ? CommandHeaderPanel.TotalHeight : CommandHeaderPanel.TitleBarHeight;
         _overviewView.Visible = view == AppView.Overview;
         _analysisView.Visible = view == AppView.Analysis;
         _fileTypesView.Visible = view == AppView.FileTypes;

@@ -25,7 +25,6 @@ public static class SizeFormatter
         // A fixed culture makes the decimal separator a comma no matter what the machine's locale
         // is.
         var culture = System.Globalization.CultureInfo.GetCultureInfo("de-AT");
-        var formatted = (approximate ? "~" : string.Empty) + value.ToString(format, culture) + " " + Units[unitIndex];
-        return formatted;
+        return (approximate ? "~" : string.Empty) + value.ToString(format, culture) + " " + Units[unitIndex];
     }
 }

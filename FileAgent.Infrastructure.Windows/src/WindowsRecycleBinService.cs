@@ -214,14 +214,14 @@ public sealed class WindowsRecycleBinService : IRecycleBinService
 
     private static bool TryRestoreItem(RecycleUndoItem reference, out string? errorMessage)
     {
-        object? shell32Type = null;
+        object? shellApplication = null;
         object? recycleBinFolder = null;
         object? recycleBinItems = null;
 
         try
         {
-            shell32Type = Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application", throwOnError: true)!);
-            dynamic shell = shell32Type!;
+            shellApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application", throwOnError: true)!);
+            dynamic shell = shellApplication!;
             recycleBinFolder = shell.NameSpace(RecycleBinFolder);
 
             if (recycleBinFolder is null)
@@ -286,7 +286,7 @@ public sealed class WindowsRecycleBinService : IRecycleBinService
         {
             ReleaseComObject(recycleBinItems);
             ReleaseComObject(recycleBinFolder);
-            ReleaseComObject(shell32Type);
+            ReleaseComObject(shellApplication);
         }
     }
 
@@ -306,15 +306,15 @@ public sealed class WindowsRecycleBinService : IRecycleBinService
 
     private static IReadOnlyList<RecycleBinItem> ReadRecycleBinItems()
     {
-        object? shell32Type = null;
+        object? shellApplication = null;
         object? recycleBinFolder = null;
         object? recycleBinItems = null;
         var result = new List<RecycleBinItem>();
 
         try
         {
-            shell32Type = Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application", throwOnError: true)!);
-            dynamic shell = shell32Type!;
+            shellApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Shell.Application", throwOnError: true)!);
+            dynamic shell = shellApplication!;
             recycleBinFolder = shell.NameSpace(RecycleBinFolder);
 
             if (recycleBinFolder is null)
@@ -350,7 +350,7 @@ public sealed class WindowsRecycleBinService : IRecycleBinService
         {
             ReleaseComObject(recycleBinItems);
             ReleaseComObject(recycleBinFolder);
-            ReleaseComObject(shell32Type);
+            ReleaseComObject(shellApplication);
         }
 
         return result;

@@ -646,16 +646,16 @@ internal sealed partial class OverviewView : UserControl
 
     private int LayoutContent(int width)
     {
-        var margin = S(24);
-        var gap = S(16);
+        var margin = Scale(24);
+        var gap = Scale(16);
         // Content width never drops below 300 scaled pixels, even if the view is narrower.
-        var content = Math.Max(S(300), width - margin * 2);
-        var y = S(20);
+        var content = Math.Max(Scale(300), width - margin * 2);
+        var y = Scale(20);
 
         // From 860 scaled pixels up, the hero and last-analysis cards sit side by side at the same
         // height. Example: content 1000 and gap 16 give hero (1000 - 16) * 0.63 = 619 and last
         // 365.
-        if (content >= S(860))
+        if (content >= Scale(860))
         {
             var heroWidth = (int)((content - gap) * 0.63);
             var lastWidth = content - gap - heroWidth;
@@ -678,21 +678,21 @@ internal sealed partial class OverviewView : UserControl
             y += lastHeight + gap;
         }
 
-        y += S(4);
+        y += Scale(4);
         _drivesTitle.Location = new Point(margin, y);
-        _drivesHint.SetBounds(margin, y + S(26), Math.Max(S(120), content - _driveFilter.Width - S(24)), S(18));
+        _drivesHint.SetBounds(margin, y + Scale(26), Math.Max(Scale(120), content - _driveFilter.Width - Scale(24)), Scale(18));
         // If the hint would have less than 320 scaled pixels beside the filter, the filter moves
         // onto its own row under the full-width hint.
-        if (content < _driveFilter.Width + S(320))
+        if (content < _driveFilter.Width + Scale(320))
         {
             _drivesHint.Width = content;
-            _driveFilter.Location = new Point(margin, y + S(52));
-            y += S(52) + _driveFilter.Height + S(12);
+            _driveFilter.Location = new Point(margin, y + Scale(52));
+            y += Scale(52) + _driveFilter.Height + Scale(12);
         }
         else
         {
-            _driveFilter.Location = new Point(margin + content - _driveFilter.Width, y + S(6));
-            y += S(56);
+            _driveFilter.Location = new Point(margin + content - _driveFilter.Width, y + Scale(6));
+            y += Scale(56);
         }
 
         // Filter index 1 shows fixed drives only, 2 removable ones only, and any other index shows
@@ -723,8 +723,8 @@ internal sealed partial class OverviewView : UserControl
                 };
             }
 
-            _drivesMessage.SetBounds(margin, y + S(4), content, S(22));
-            y += S(40);
+            _drivesMessage.SetBounds(margin, y + Scale(4), content, Scale(22));
+            y += Scale(40);
         }
         else
         {
@@ -733,14 +733,14 @@ internal sealed partial class OverviewView : UserControl
             _drivesMessage.Visible = !_drivesLoaded;
             if (!_drivesLoaded)
             {
-                _drivesMessage.SetBounds(margin, y + S(4), content, S(22));
-                y += S(40);
+                _drivesMessage.SetBounds(margin, y + Scale(4), content, Scale(22));
+                y += Scale(40);
             }
 
             // Three columns from 1000 scaled pixels, two from 640, otherwise one.
-            var columns = content >= S(1000) ? 3 : content >= S(640) ? 2 : 1;
+            var columns = content >= Scale(1000) ? 3 : content >= Scale(640) ? 2 : 1;
             var cardWidth = (content - (columns - 1) * gap) / columns;
-            var cardHeight = S(164);
+            var cardHeight = Scale(164);
             var visibleIndex = 0;
             foreach (var entry in _driveCards.Where(entry => visibleCards.Contains(entry.Card)))
             {
@@ -756,10 +756,10 @@ internal sealed partial class OverviewView : UserControl
             y += rows * cardHeight + (rows - 1) * gap + gap;
         }
 
-        y += S(4);
+        y += Scale(4);
         // From 960 scaled pixels up, the category and recent cards share a row at equal height.
         // Example: content 1200 and gap 16 give category 1184 / 2.4 = 493 and recent 691.
-        if (content >= S(960))
+        if (content >= Scale(960))
         {
             var categoryWidth = (int)((content - gap) / 2.4);
             var recentWidth = content - gap - categoryWidth;
@@ -778,54 +778,54 @@ internal sealed partial class OverviewView : UserControl
             y += recentHeight;
         }
 
-        return y + S(24);
+        return y + Scale(24);
     }
 
     private int LayoutHero(int width)
     {
-        var pad = S(24);
-        var y = S(20);
+        var pad = Scale(24);
+        var y = Scale(20);
         var innerWidth = width - pad * 2;
 
-        _heroCaption.SetBounds(pad, y, innerWidth, S(16));
+        _heroCaption.SetBounds(pad, y, innerWidth, Scale(16));
         var valueSize = _heroValue.PreferredSize;
-        _heroValue.Location = new Point(pad - S(3), y + S(18));
+        _heroValue.Location = new Point(pad - Scale(3), y + Scale(18));
         var ofSize = _heroOf.PreferredSize;
         // The caption under the value is placed so the bottoms of the two texts roughly line up.
-        _heroOf.Location = new Point(_heroValue.Left + valueSize.Width + S(6), _heroValue.Top + valueSize.Height - ofSize.Height - S(7));
+        _heroOf.Location = new Point(_heroValue.Left + valueSize.Width + Scale(6), _heroValue.Top + valueSize.Height - ofSize.Height - Scale(7));
 
         var stats = new[] { _freeStat, _drivesStat, _issuesStat };
         var statSizes = stats.Select(stat => stat.GetPreferredSize(Size.Empty)).ToArray();
-        var statsWidth = statSizes.Sum(size => size.Width) + S(24) * (stats.Length - 1);
+        var statsWidth = statSizes.Sum(size => size.Width) + Scale(24) * (stats.Length - 1);
         var statHeight = statSizes.Max(size => size.Height);
         int statTop, statRight, statY;
         // The stats go on the value's row only if they fit right-aligned after the caption.
         // Otherwise they wrap below, left-aligned. statTop marks where the bar may start.
-        if (_heroOf.Right + S(24) + statsWidth <= pad + innerWidth)
+        if (_heroOf.Right + Scale(24) + statsWidth <= pad + innerWidth)
         {
             statRight = pad + innerWidth - statsWidth;
-            statY = _heroValue.Top + valueSize.Height - statHeight - S(4);
+            statY = _heroValue.Top + valueSize.Height - statHeight - Scale(4);
             statTop = _heroValue.Top + valueSize.Height;
         }
         else
         {
             statRight = pad;
-            statY = _heroValue.Top + valueSize.Height + S(8);
+            statY = _heroValue.Top + valueSize.Height + Scale(8);
             statTop = statY + statHeight;
         }
 
         for (var index = 0; index < stats.Length; index++)
         {
             stats[index].SetBounds(statRight, statY, statSizes[index].Width, statSizes[index].Height);
-            statRight += statSizes[index].Width + S(24);
+            statRight += statSizes[index].Width + Scale(24);
         }
 
-        var barTop = statTop + S(14);
-        _heroBar.SetBounds(pad, barTop, innerWidth, S(14));
-        barTop += S(14) + S(14);
+        var barTop = statTop + Scale(14);
+        _heroBar.SetBounds(pad, barTop, innerWidth, Scale(14));
+        barTop += Scale(14) + Scale(14);
 
         var x = pad;
-        var itemHeight = S(22);
+        var itemHeight = Scale(22);
         foreach (var item in _heroLegend)
         {
             var preferred = item.GetPreferredSize(Size.Empty);
@@ -834,11 +834,11 @@ internal sealed partial class OverviewView : UserControl
             if (x > pad && x + preferred.Width > pad + innerWidth)
             {
                 x = pad;
-                barTop += itemHeight + S(4);
+                barTop += itemHeight + Scale(4);
             }
 
             item.SetBounds(x, barTop, Math.Min(preferred.Width, innerWidth), itemHeight);
-            x += preferred.Width + S(20);
+            x += preferred.Width + Scale(20);
         }
 
         if (_heroLegend.Count > 0)
@@ -846,7 +846,7 @@ internal sealed partial class OverviewView : UserControl
             barTop += itemHeight;
         }
 
-        return barTop + S(20);
+        return barTop + Scale(20);
     }
 
     /// <summary>
@@ -855,31 +855,31 @@ internal sealed partial class OverviewView : UserControl
     /// </summary>
     private int MeasureLastCard(int width)
     {
-        var contentWidth = width - S(48);
+        var contentWidth = width - Scale(48);
         var metaHeight = MeasureWrapped(_lastMeta, contentWidth, 3);
-        var actionsHeight = _openShown || _rescanShown ? S(14) + _rescanButton.Height : 0;
-        return S(20) + S(44) + S(12) + metaHeight + actionsHeight + S(20);
+        var actionsHeight = _openShown || _rescanShown ? Scale(14) + _rescanButton.Height : 0;
+        return Scale(20) + Scale(44) + Scale(12) + metaHeight + actionsHeight + Scale(20);
     }
 
     private void ArrangeLastCard(int width, int height)
     {
-        var pad = S(24);
-        var y = S(20);
+        var pad = Scale(24);
+        var y = Scale(20);
         var innerWidth = width - pad * 2;
 
-        _lastIcon.SetBounds(pad, y + S(2), S(40), S(40));
-        var textLeft = _lastIcon.Right + S(12);
+        _lastIcon.SetBounds(pad, y + Scale(2), Scale(40), Scale(40));
+        var textLeft = _lastIcon.Right + Scale(12);
         // Room for the chip is reserved only while it is shown, so the path can use the full width
         // otherwise.
-        var chipWidth = _chipShown ? _lastChip.Width + S(12) : 0;
-        _lastChip.Location = new Point(pad + innerWidth - _lastChip.Width, y + S(10));
-        _lastCaption.SetBounds(textLeft, y, Math.Max(S(60), pad + innerWidth - textLeft - chipWidth), S(16));
-        _lastPath.SetBounds(textLeft, y + S(18), Math.Max(S(60), pad + innerWidth - textLeft - chipWidth), S(26));
+        var chipWidth = _chipShown ? _lastChip.Width + Scale(12) : 0;
+        _lastChip.Location = new Point(pad + innerWidth - _lastChip.Width, y + Scale(10));
+        _lastCaption.SetBounds(textLeft, y, Math.Max(Scale(60), pad + innerWidth - textLeft - chipWidth), Scale(16));
+        _lastPath.SetBounds(textLeft, y + Scale(18), Math.Max(Scale(60), pad + innerWidth - textLeft - chipWidth), Scale(26));
 
-        var metaTop = y + S(44) + S(12);
+        var metaTop = y + Scale(44) + Scale(12);
         _lastMeta.SetBounds(pad, metaTop, innerWidth, MeasureWrapped(_lastMeta, innerWidth, 3));
 
-        var actionY = height - S(20) - _rescanButton.Height;
+        var actionY = height - Scale(20) - _rescanButton.Height;
         var x = pad;
         foreach (var (button, shown) in new[] { (_openResultButton, _openShown), (_rescanButton, _rescanShown) })
         {
@@ -897,59 +897,59 @@ internal sealed partial class OverviewView : UserControl
             }
 
             button.SetBounds(x, actionY, buttonWidth, button.Height);
-            x += buttonWidth + S(8);
+            x += buttonWidth + Scale(8);
         }
     }
 
     private int LayoutCategoryCard(int width)
     {
-        var pad = S(24);
+        var pad = Scale(24);
         var innerWidth = width - pad * 2;
-        var y = S(20);
+        var y = Scale(20);
 
         _categoryTitle.Location = new Point(pad, y);
-        y += S(28);
-        _categorySubtitle.SetBounds(pad, y, innerWidth, S(18));
-        y += S(18) + S(14);
+        y += Scale(28);
+        _categorySubtitle.SetBounds(pad, y, innerWidth, Scale(18));
+        y += Scale(18) + Scale(14);
 
         // Decided by the flag, because Visible reads false while any parent is hidden.
         if (!_categoryShown)
         {
             _categoryEmpty.SetBounds(pad, y, innerWidth, MeasureWrapped(_categoryEmpty, innerWidth, 3));
-            return _categoryEmpty.Bottom + S(20);
+            return _categoryEmpty.Bottom + Scale(20);
         }
 
-        _categoryBar.SetBounds(pad, y, innerWidth, S(14));
-        y += S(14) + S(14);
+        _categoryBar.SetBounds(pad, y, innerWidth, Scale(14));
+        y += Scale(14) + Scale(14);
 
-        var columns = innerWidth >= S(380) ? 2 : 1;
-        var columnGap = S(20);
+        var columns = innerWidth >= Scale(380) ? 2 : 1;
+        var columnGap = Scale(20);
         var columnWidth = (innerWidth - (columns - 1) * columnGap) / columns;
-        var rowHeight = S(30);
+        var rowHeight = Scale(30);
         for (var index = 0; index < _categoryItems.Count; index++)
         {
             var column = index % columns;
             var row = index / columns;
             // Each item extends 8 scaled pixels past its column on both sides.
-            _categoryItems[index].SetBounds(pad - S(8) + column * (columnWidth + columnGap), y + row * (rowHeight + S(4)), columnWidth + S(16), rowHeight);
+            _categoryItems[index].SetBounds(pad - Scale(8) + column * (columnWidth + columnGap), y + row * (rowHeight + Scale(4)), columnWidth + Scale(16), rowHeight);
         }
 
         var rows = (_categoryItems.Count + columns - 1) / columns;
-        return y + rows * rowHeight + Math.Max(0, rows - 1) * S(4) + S(18);
+        return y + rows * rowHeight + Math.Max(0, rows - 1) * Scale(4) + Scale(18);
     }
 
     private int LayoutRecentCard(int width)
     {
-        var pad = S(20);
+        var pad = Scale(20);
         var innerWidth = width - pad * 2;
-        _recentTitle.Location = new Point(pad, S(16));
-        _recentSubtitle.SetBounds(pad, S(44), innerWidth, S(18));
-        var tableTop = S(74);
+        _recentTitle.Location = new Point(pad, Scale(16));
+        _recentSubtitle.SetBounds(pad, Scale(44), innerWidth, Scale(18));
+        var tableTop = Scale(74);
         var tableHeight = _recentTable.MeasureHeight();
         // The table spans the full card width, inset by one pixel on each side, instead of using
         // the card's padding.
         _recentTable.SetBounds(1, tableTop, width - 2, tableHeight);
-        return tableTop + tableHeight + S(8);
+        return tableTop + tableHeight + Scale(8);
     }
 
     private (DriveCardPanel Card, ChipLabel Status) CreateDriveCard(DriveSnapshot drive)
@@ -1027,16 +1027,16 @@ internal sealed partial class OverviewView : UserControl
         // right-aligned using their auto-sized widths.
         card.Resize += (_, _) =>
         {
-            var pad = S(20);
+            var pad = Scale(20);
             var right = card.ClientSize.Width - pad;
-            iconHost.SetBounds(pad, S(18), S(40), S(40));
-            percentage.SetBounds(right - S(84), S(16), S(84), S(34));
-            label.SetBounds(iconHost.Right + S(12), S(17), Math.Max(S(80), percentage.Left - iconHost.Right - S(20)), S(24));
-            metaLabel.SetBounds(label.Left, S(40), label.Width, S(18));
-            bar.SetBounds(pad, S(72), Math.Max(S(80), right - pad), S(8));
-            usage.Location = new Point(pad, S(88));
-            free.Location = new Point(right - free.Width, S(88));
-            var statusY = card.ClientSize.Height - S(18) - statusChip.Height;
+            iconHost.SetBounds(pad, Scale(18), Scale(40), Scale(40));
+            percentage.SetBounds(right - Scale(84), Scale(16), Scale(84), Scale(34));
+            label.SetBounds(iconHost.Right + Scale(12), Scale(17), Math.Max(Scale(80), percentage.Left - iconHost.Right - Scale(20)), Scale(24));
+            metaLabel.SetBounds(label.Left, Scale(40), label.Width, Scale(18));
+            bar.SetBounds(pad, Scale(72), Math.Max(Scale(80), right - pad), Scale(8));
+            usage.Location = new Point(pad, Scale(88));
+            free.Location = new Point(right - free.Width, Scale(88));
+            var statusY = card.ClientSize.Height - Scale(18) - statusChip.Height;
             statusChip.Location = new Point(pad, statusY);
             action.Location = new Point(right - action.Width, statusY + (statusChip.Height - action.Height) / 2);
         };
@@ -1107,7 +1107,7 @@ internal sealed partial class OverviewView : UserControl
     {
         var lineHeight = TextRenderer.MeasureText("Ag", label.Font).Height;
         var measured = TextRenderer.MeasureText(label.Text, label.Font, new Size(Math.Max(1, width), int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl).Height;
-        return Math.Clamp(measured, lineHeight, lineHeight * maxLines) + S(2);
+        return Math.Clamp(measured, lineHeight, lineHeight * maxLines) + Scale(2);
     }
 
     /// <summary>
@@ -1145,9 +1145,9 @@ internal sealed partial class OverviewView : UserControl
         $"{(string.IsNullOrWhiteSpace(drive.VolumeLabel) ? "Lokaler Datenträger" : drive.VolumeLabel)} ({drive.RootPath.TrimEnd('\\')})";
 
     /// <summary>
-    /// Converts 96-DPI pixels to the control's DPI. Example: at 144 DPI, S(24) is 36.
+    /// Converts 96-DPI pixels to the control's DPI. Example: at 144 DPI, Scale(24) is 36.
     /// </summary>
-    private int S(int value) => (int)Math.Round(value * Theme.DeviceDpi / 96.0);
+    private int Scale(int value) => (int)Math.Round(value * Theme.DeviceDpi / 96.0);
 
     private static async Task<IReadOnlyList<DriveSnapshot>> LoadDriveSnapshotsAsync(CancellationToken cancellationToken)
     {

@@ -1887,6 +1887,14 @@ internal sealed class MainForm : Form
             _logger.Info(
                 "CloseDuringScanConfirmed",
                 "Die laufende Analyse wird abgebrochen.");
+            // The confirmation is modal, so the scan may have ended while it was open. Its finally
+            // block then found no pending close, and the window closes as without a scan.
+            if (!_isScanning)
+            {
+                _ = CompleteCloseAsync();
+                return;
+            }
+
             _closeAfterScan = true;
             RequestScanCancellation();
             _ = CloseAfterCancellationTimeoutAsync();

@@ -102,6 +102,37 @@ public sealed class MainFormTests
         });
     }
 
+    [Fact]
+    public async Task ClosingConfirmedAfterTheScanEndedClosesAndSavesTheSettings()
+    {
+        using var folder = TestFolder.CreateSampleTree();
+        using var data = new TestFolder();
+        var scan = new ScanAfterRelease();
+
+        await UiThread.RunAsync(async () =>
+        {
+            var form = CreateForm(data, new RecycleBinDouble(), folder.Root, scan);
+            form.ConfirmCloseDuringScan = () =>
+            {
+                // The confirmation is modal: the scan ends while it is open.
+                scan.Release();
+                while (Field<bool>(form, "_isScanning"))
+                {
+                    Application.DoEvents();
+                }
+
+                return DialogResult.Yes;
+            };
+            form.Show();
+            await UiThread.WaitUntil(() => Field<bool>(form, "_isScanning"));
+
+            form.Close();
+            await UiThread.WaitUntil(() => form.IsDisposed, 10);
+
+            Assert.Equal(folder.Root, (await new JsonSettingsStore(data.Root).LoadAsync()).LastScanPath);
+        });
+    }
+
     private static MainForm CreateForm(TestFolder data, IRecycleBinService recycleBin, string startupPath, IScanService? scanService = null) =>
         new(
             scanService ?? new ScanService(new WindowsAllocatedSizeProvider()),
@@ -161,6 +192,22 @@ public sealed class MainFormTests
             var result = new ScanService(new WindowsAllocatedSizeProvider()).ScanAsync(request, null, cancellationToken).GetAwaiter().GetResult();
             progress.Report(new ScanProgress(result.RootPath, result.Root.FileCount, result.Root.DirectoryCount, result.Root.AllocatedSize, 0, result.Duration, result.Root, 1, TimeSpan.Zero, DateTimeOffset.Now));
             return Task.FromResult(result);
+        }
+    }
+
+    /// <summary>
+    /// The real scan, started only once Release is called.
+    /// </summary>
+    private sealed class ScanAfterRelease : IScanService
+    {
+        private readonly TaskCompletionSource<bool> _released = new();
+
+        public void Release() => _released.TrySetResult(true);
+
+        public async Task<ScanResult> ScanAsync(ScanRequest request, IProgress<ScanProgress> progress, CancellationToken cancellationToken)
+        {
+            await _released.Task;
+            return await new ScanService(new WindowsAllocatedSizeProvider()).ScanAsync(request, progress, cancellationToken);
         }
     }
 
